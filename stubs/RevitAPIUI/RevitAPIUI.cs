@@ -117,8 +117,12 @@ namespace Autodesk.Revit.UI
         public string AssemblyName { get; }
         public string ClassName { get; }
         public string ToolTip { get; set; }
-        public ImageSource LargeImage { get; set; }
-        public ImageSource ToolTipImage { get; set; }
+
+        // Kept as object, so that this class loads where WPF is missing (Mono); only the
+        // accessors touch ImageSource.
+        private object _largeImage, _toolTipImage;
+        public ImageSource LargeImage { get => (ImageSource)_largeImage; set => _largeImage = value; }
+        public ImageSource ToolTipImage { get => (ImageSource)_toolTipImage; set => _toolTipImage = value; }
     }
 
     public class SplitButtonData : RibbonItemData
