@@ -206,7 +206,7 @@ namespace MeldeRex
 
                 // 相同文件不重复装：
                 string hash = Sha256Hex(temp);
-                string identical = FindIdenticalPluginFile(PluginConfig.PluginsDir, hash, current.DllPath);
+                string identical = FindIdenticalPluginFile(PluginConfig.PluginsDir, hash, current.DllPath, temp);
                 if (identical != null)
                 {
                     // 复用的目录若在清理队列中 → 撤销它的清理
@@ -289,20 +289,20 @@ namespace MeldeRex
         /// 查已装池里有没有 SHA-256 相同的 DLL，返回其路径（无则 null）。
         /// 只读不删。
         /// </summary>
-        private static string FindIdenticalPluginFile(string pluginsDir, string hash, string skip)
+        private static string FindIdenticalPluginFile(string pluginsDir, string hash, string skip, string download)
         {
             try
             {
                 if (!Directory.Exists(pluginsDir)) return null;
-                long skipLen = new FileInfo(skip ?? "").Exists ? new FileInfo(skip).Length : -1;
+                long downloadLen = new FileInfo(download).Length;
                 foreach (var d in Directory.GetDirectories(pluginsDir))
                 {
                     foreach (var f in Directory.GetFiles(d, "*.dll"))
                     {
                         if (string.Equals(f, skip, StringComparison.OrdinalIgnoreCase)) continue;
-                        // 先比大小，文件一样大再算哈希，不一样大直接跳过
+                        // 先和下载文件比大小，一样大再算哈希，不一样大直接跳过
                         var fi = new FileInfo(f);
-                        if (skipLen > 0 && fi.Length != skipLen) continue;
+                        if (fi.Length != downloadLen) continue;
                         if (Sha256Hex(f) == hash) return f;
                     }
                 }
@@ -351,7 +351,7 @@ namespace MeldeRex
 
                 // 池内已有相同文件则复用，不重复装
                 string hash = Sha256Hex(temp);
-                string identical = FindIdenticalPluginFile(PluginConfig.PluginsDir, hash, null);
+                string identical = FindIdenticalPluginFile(PluginConfig.PluginsDir, hash, null, temp);
                 string dest;
                 if (identical != null)
                 {
