@@ -681,6 +681,7 @@ namespace MeldeRex
                 {
                     if (!RegisterPlugin(dll, picker.SelectedClass))
                         registered.Add(Path.GetFileNameWithoutExtension(dll));
+                    registeredTriples.Add((dll, picker.SelectedClass));
                 }
                 else
                     noCommandDlls.Add(Path.GetFileName(dll) + "（多类未选择）");
