@@ -107,6 +107,7 @@ namespace MeldeRex
             string dest = Path.Combine(RecycleBinDir, pluginId + "_" + timestamp);
             try
             {
+                Directory.CreateDirectory(RecycleBinDir);
                 Directory.Move(workDir, dest);
                 return;
             }
