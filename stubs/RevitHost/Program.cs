@@ -73,17 +73,22 @@ namespace RevitHost
                     Console.WriteLine("  面板 " + panel.Name);
                     foreach (var item in panel.GetItems())
                     {
-                        var inner = item is SplitButton split ? split.GetItems() : new List<PushButton> { (PushButton)item };
-                        if (item is SplitButton) Console.WriteLine("    " + item.Name + " 「" + item.ItemText + "」");
-                        foreach (var button in inner)
+                        if (item is SplitButton split)
                         {
-                            Console.WriteLine((item is SplitButton ? "      " : "    ") + button.Name + " 「" + button.ItemText + "」 " + button.ClassName);
-                            buttons[button.Name] = button;
+                            Console.WriteLine("    " + split.Name + " 「" + split.ItemText + "」");
+                            foreach (var button in split.GetItems()) Add(button, "      ");
                         }
+                        else Add((PushButton)item, "    ");
                     }
                 }
             }
             return buttons;
+
+            void Add(PushButton button, string indent)
+            {
+                Console.WriteLine(indent + button.Name + " 「" + button.ItemText + "」 " + button.ClassName);
+                buttons[button.Name] = button;
+            }
         }
 
         private static void RunCommand(PushButton button, UIApplication uiApp)
