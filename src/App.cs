@@ -16,8 +16,8 @@ namespace MeldeRex
     {
         public Result OnStartup(UIControlledApplication app)
         {
-            var config = PluginConfig.Load();
             PluginConfig.ProcessPendingCleanup();
+            var config = PluginConfig.Load();
             // Temporary entries are cleared on every start, so CommandTempEnable only sees plugins
             // added since this Revit session began.
             if (!string.IsNullOrWhiteSpace(config.TempPluginDll)
