@@ -260,14 +260,14 @@ namespace MeldeRex
                 config.TempPluginDll = dest;
                 config.TempPluginClass = cls;
                 config.TempPluginName = name;
-
-                PluginConfig.Save(config);
-                LogDownload(current.Name, c.Version, dest, hash, "新版装入新目录");
                 // 旧版本目录延迟清理
                 string oldDir = string.IsNullOrEmpty(oldDll) ? null : Path.GetDirectoryName(oldDll);
                 if (!string.IsNullOrEmpty(oldDir) && !string.Equals(oldDir, dir, StringComparison.OrdinalIgnoreCase)
-                    && Directory.Exists(oldDir))
-                    PluginConfig.AddPendingCleanup(oldDir);
+                    && Directory.Exists(oldDir) && !config.PendingCleanup.Contains(oldDir))
+                    config.PendingCleanup.Add(oldDir);
+
+                PluginConfig.Save(config);
+                LogDownload(current.Name, c.Version, dest, hash, "新版装入新目录");
                 return null;
             }
             catch (Exception ex) { return "安装新版本失败：" + ex.Message; }

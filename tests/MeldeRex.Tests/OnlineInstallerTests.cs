@@ -53,6 +53,19 @@ namespace MeldeRex.Tests
             Assert.Equal((_plugin.DllPath, "SamplePlugin.WallCommand"), (saved.TempPluginDll, saved.TempPluginClass));
             Assert.Equal(_plugin.DllPath, PluginConfig.FindPlugin(saved, _plugin.Id).DllPath);
             Assert.Equal(new[] { oldDir }, saved.PendingCleanup);
+
+            // A batch (UpdateWindow.OnApply) updates the next plugin with the same config: both old folders stay queued.
+            var oldDir2 = Path.Combine(PluginConfig.PluginsDir, "old2");
+            var second = new PluginInfo { Name = "Second", IconKey = "榔头图标-1784964910806", DllPath = Path.Combine(oldDir2, "Second.dll") };
+            Directory.CreateDirectory(oldDir2);
+            File.WriteAllText(second.DllPath, "旧版本");
+            _config.Plugins.Add(second);
+            CatalogServer.Set("/plugins/Second.dll", File.ReadAllBytes(TestFiles.SamplePlugin).Concat(new byte[] { 0 }).ToArray());
+            var online2 = new CatalogPlugin { Name = "Second", Version = "1.1.0", Dll = CatalogServer.Site + "plugins/Second.dll" };
+
+            Assert.Null(OnlineInstaller.UpdateExistingPlugin(_config, second, online2));
+
+            Assert.Equal(new[] { oldDir, oldDir2 }, PluginConfig.Load().PendingCleanup);
         }
 
         [Fact]
