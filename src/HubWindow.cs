@@ -117,6 +117,7 @@ namespace MeldeRex
                 if (_tabListBox.SelectedItem is TabConfig tab)
                 {
                     _currentTab = tab;
+                    if (_tabNameLabel != null) _tabNameLabel.Text = tab.Name;
                     RefreshPluginGrid();
                 }
             };
