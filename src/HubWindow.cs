@@ -885,10 +885,12 @@ namespace MeldeRex
             }
 
             // The config is saved before the folder is moved. A failed move to the recycle bin is
-            // ignored and leaves the config already updated.
+            // ignored and leaves the config already updated. What the move queues
+            // for clean-up is taken back into _config, so later saves keep it.
             PluginConfig.Save(_config);
             // 把工作目录搬进回收站（失败则静默忽略）
             try { PluginConfig.MovePluginToRecycleBin(plugin.Id); } catch { }
+            _config.PendingCleanup = PluginConfig.Load().PendingCleanup;
             // 从 Ribbon 隐藏按钮（以插件 ID 寻址）
             HideRibbonButton(plugin.Id);
 
