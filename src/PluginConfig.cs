@@ -252,7 +252,10 @@ namespace MeldeRex
             }
             catch
             {
-                return CreateDefault();
+                // 文件在却读不出（被占用或损坏）：默认配置带上标记，Save 不拿它覆盖原文件。
+                var failed = CreateDefault();
+                failed.LoadFailed = true;
+                return failed;
             }
         }
 
@@ -261,6 +264,7 @@ namespace MeldeRex
         /// </summary>
         public static bool Save(PluginConfigData config)
         {
+            if (config.LoadFailed) return false;
             try
             {
                 string dir = Path.GetDirectoryName(ConfigPath);

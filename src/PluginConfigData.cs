@@ -40,6 +40,10 @@ namespace MeldeRex
 
         [JsonProperty("temp_plugin_name")]
         public string TempPluginName { get; set; }
+
+        /// <summary>读取配置文件失败时为 true，这份配置不写回磁盘。</summary>
+        [JsonIgnore]
+        public bool LoadFailed { get; set; }
     }
 
     /// <summary>临时插件条目</summary>

@@ -20,6 +20,11 @@ namespace MeldeRex.Tests
             var config = PluginConfig.Load();
             Assert.Equal("MeldeRex", Assert.Single(config.Tabs).Name);
             Assert.Empty(config.Plugins);
+
+            // The default stand-in is never saved over the file it could not read.
+            PluginConfig.AddPendingCleanup(@"C:\p\old");
+            Assert.False(PluginConfig.Save(config));
+            Assert.Equal("{ \"plugins\": [ 坏", File.ReadAllText(PluginConfig.ConfigPath));
         }
 
         [Fact]
