@@ -215,7 +215,7 @@ namespace MeldeRex
 
         public static System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>> Groups
         {
-            get { Init(); return _groups!; }
+            get { Init(); return _groups ?? new(); }
         }
 
         public static System.Collections.Generic.List<string> AllSelectable
