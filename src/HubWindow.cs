@@ -1221,9 +1221,9 @@ namespace MeldeRex
             if (choice == MessageBoxResult.Cancel) return;
 
             var displayName = string.IsNullOrWhiteSpace(plugin.Alias) ? plugin.Name : plugin.Alias;
-            // The type is Application when any concrete IExternalApplication class is exported. It
-            // is Command otherwise, including when loading fails.
-            var pluginType = IsApplication(plugin.DllPath) ? "Application" : "Command";
+            // The type is Application when the exported class itself is a concrete
+            // IExternalApplication. It is Command otherwise, including when loading fails.
+            var pluginType = IsApplication(plugin.DllPath, plugin.ClassName) ? "Application" : "Command";
             // A new ClientId is generated on every export, so exporting the same plugin twice
             // gives different IDs.
             var commandGuid = Guid.NewGuid().ToString();
@@ -1299,13 +1299,13 @@ namespace MeldeRex
             }
         }
 
-        private static bool IsApplication(string dllPath)
+        private static bool IsApplication(string dllPath, string className)
         {
             try
             {
                 var asm = Assembly.LoadFrom(dllPath);
                 var appType = typeof(IExternalApplication);
-                return asm.GetExportedTypes().Any(t => t.IsClass && !t.IsAbstract && appType.IsAssignableFrom(t));
+                return asm.GetExportedTypes().Any(t => t.FullName == className && t.IsClass && !t.IsAbstract && appType.IsAssignableFrom(t));
             }
             catch { return false; }
         }
