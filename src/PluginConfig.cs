@@ -92,6 +92,8 @@ namespace MeldeRex
             Directory.CreateDirectory(RecycleBinDir);
             string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
             string dest = Path.Combine(RecycleBinDir, Path.GetFileName(filePath) + "_" + timestamp);
+            // 同一秒内已有同名文件时再加一段随机后缀。
+            if (File.Exists(dest)) dest += "_" + Guid.NewGuid().ToString("N");
             File.Move(filePath, dest);
         }
 
