@@ -325,7 +325,7 @@ namespace MeldeRex
                 // Any source size is stretched to 32x32 at 96 DPI. For example, a 64x48 image
                 // loses its aspect ratio. Any load or decode failure returns null.
                 using var img = System.Drawing.Image.FromFile(path);
-                var bmp = new System.Drawing.Bitmap(32, 32);
+                using var bmp = new System.Drawing.Bitmap(32, 32);
                 bmp.SetResolution(96, 96);
                 using (var g = System.Drawing.Graphics.FromImage(bmp))
                 {
