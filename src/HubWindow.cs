@@ -570,10 +570,11 @@ namespace MeldeRex
                 string dir = Path.Combine(Path.GetTempPath(), "MeldeRexZip", Guid.NewGuid().ToString("N"));
                 try
                 {
-                    ZipFile.ExtractToDirectory(f, dir);
-                    // The folder is recorded only after extraction succeeds. An archive with no
-                    // DLL is reported as an error but does not throw.
+                    // The folder is recorded before extraction, so a partly extracted one is
+                    // cleaned up too. An archive with no DLL is reported as an error but does not
+                    // throw.
                     _zipDirs.Add(dir);
+                    ZipFile.ExtractToDirectory(f, dir);
                     var dlls = Directory.GetFiles(dir, "*.dll", SearchOption.AllDirectories);
                     if (dlls.Length == 0) errors.Add(Path.GetFileName(f) + "（压缩包内没有 DLL）");
                     result.AddRange(dlls);
@@ -763,6 +764,9 @@ namespace MeldeRex
             catch
             {
                 plugin.DllPath = dllPath;
+                // A DLL from a zip then stays in its temp folder, so that folder is kept out of
+                // the clean-up.
+                _zipDirs.RemoveAll(d => dllPath.StartsWith(d + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
             }
             _config.Plugins.Add(plugin);
             _currentTab.PluginIds.Add(plugin.Id);
@@ -1071,12 +1075,14 @@ namespace MeldeRex
             if (ofd.FileName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
             {
                 string dir = Path.Combine(Path.GetTempPath(), "MeldeRexZip", Guid.NewGuid().ToString("N"));
+                _zipDirs.Add(dir);
                 try
                 {
                     ZipFile.ExtractToDirectory(ofd.FileName, dir);
                 }
                 catch (Exception ex)
                 {
+                    CleanupZipDirs();
                     MessageBox.Show("解压失败：\n" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1097,7 +1103,6 @@ namespace MeldeRex
                     MessageBox.Show($"压缩包内有 {pluginDlls.Count} 个插件 DLL，无法自动判断。\n请解压后单独选择要更新的 DLL。", "无法更新", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
-                _zipDirs.Add(dir);
                 newDll = pluginDlls[0];
             }
 
@@ -1160,6 +1165,7 @@ namespace MeldeRex
             {
                 MessageBox.Show("复制 DLL 到工作目录失败：\n" + ex.Message + "\n\n将使用原始路径。", "复制失败", MessageBoxButton.OK, MessageBoxImage.Warning);
                 plugin.DllPath = newDll;
+                _zipDirs.RemoveAll(d => newDll.StartsWith(d + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
             }
             plugin.OriginalDllPath = newDll;
             plugin.UpdatedAt = DateTime.Now.ToString("o");
@@ -1331,15 +1337,16 @@ namespace MeldeRex
 
         private static string BuildAddinXml(string name, string assembly, string guid, string className, string type)
         {
-            // The display name is used for both Name and Description. Values are inserted as
-            // given.
+            // The display name is used for both Name and Description. Text values are
+            // XML-escaped.
+            name = System.Security.SecurityElement.Escape(name);
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
                 "<RevitAddIns>\n" +
                 "  <AddIn Type=\"" + type + "\">\n" +
                 "    <Name>" + name + "</Name>\n" +
-                "    <Assembly>" + assembly + "</Assembly>\n" +
+                "    <Assembly>" + System.Security.SecurityElement.Escape(assembly) + "</Assembly>\n" +
                 "    <ClientId>" + guid + "</ClientId>\n" +
-                "    <FullClassName>" + className + "</FullClassName>\n" +
+                "    <FullClassName>" + System.Security.SecurityElement.Escape(className) + "</FullClassName>\n" +
                 "    <Description>" + name + "</Description>\n" +
                 "    <VendorId>MeldeRex</VendorId>\n" +
                 "  </AddIn>\n" +
