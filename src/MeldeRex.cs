@@ -155,7 +155,7 @@ namespace MeldeRex
                 var m = cat?.Manager;
                 if (m == null || string.IsNullOrEmpty(m.Version) || string.IsNullOrEmpty(m.Url))
                     return;
-                string current = "3.12.2"; // 管理器当前版本
+                string current = AppInfo.Version; // 管理器当前版本
                 if (OnlineCatalog.CompareVersions(m.Version, current) <= 0)
                     return;
 
