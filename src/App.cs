@@ -111,25 +111,25 @@ namespace MeldeRex
                     var btnManual = new PushButtonData("FP_TestManual", "手动测试",
                         typeof(App).Assembly.Location, "MeldeRex.CommandTest");
                     btnManual.ToolTip = "手动模式（可修改模型）— 选 DLL 直接运行";
-                    btnManual.LargeImage = IconPool.Get("手动测试图标 v2-1784735066773");
+                    btnManual.LargeImage = IconPool.Get(IconPool.Wrench);
                     splitBtn.AddPushButton(btnManual);
 
                     var btnReadOnly = new PushButtonData("FP_TestReadOnly", "只读测试",
                         typeof(App).Assembly.Location, "MeldeRex.CommandTestReadOnly");
                     btnReadOnly.ToolTip = "只读模式（禁止修改模型）— 安全测试";
-                    btnReadOnly.LargeImage = IconPool.Get("受限测试图标-1784735063211");
+                    btnReadOnly.LargeImage = IconPool.Get(IconPool.Lock);
                     splitBtn.AddPushButton(btnReadOnly);
 
                     var btnTempEnable = new PushButtonData("FP_Temp", "临时启用",
                         typeof(App).Assembly.Location, "MeldeRex.CommandTempEnable");
                     btnTempEnable.ToolTip = "运行最近一次添加的插件（无需重启 Revit）";
-                    btnTempEnable.LargeImage = IconPool.Get("警告图标-1784734807731");
+                    btnTempEnable.LargeImage = IconPool.Get(IconPool.Temp);
                     testPanel.AddItem(btnTempEnable);
 
                     var btnHub = new PushButtonData("FP_Hub", "插件管理",
                         typeof(App).Assembly.Location, "MeldeRex.CommandHub");
                     btnHub.ToolTip = "打开 MeldeRex 插件管理面板";
-                    btnHub.LargeImage = IconPool.Get("插件管理图标-1784735056316");
+                    btnHub.LargeImage = IconPool.Get(IconPool.Gear);
                     testPanel.AddItem(btnHub);
 
                     var btnHelp = new PushButtonData("FP_Help", "帮助",
@@ -141,7 +141,7 @@ namespace MeldeRex
                     var btnCheckUpdate = new PushButtonData("FP_CheckUpdate", "检查更新",
                         typeof(App).Assembly.Location, "MeldeRex.CommandCheckUpdate");
                     btnCheckUpdate.ToolTip = "从 plugins.example 在线插件库检查插件更新与新插件";
-                    btnCheckUpdate.LargeImage = IconPool.Get("手动测试图标 v2-1784735066773");
+                    btnCheckUpdate.LargeImage = IconPool.Get(IconPool.Wrench);
                     testPanel.AddItem(btnCheckUpdate);
                 }
             }
@@ -162,7 +162,7 @@ namespace MeldeRex
         {
             // 帮助按钮：新图标 → 插件管理图标 兜底
             return IconPool.Get("Friday App Icon-1783958018628")
-                ?? IconPool.Get("插件管理图标-1784735056316");
+                ?? IconPool.Get(IconPool.Gear);
         }
 
         public Result OnShutdown(UIControlledApplication app)

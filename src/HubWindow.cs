@@ -802,11 +802,11 @@ namespace MeldeRex
                 var used = new HashSet<string>(
                     _config.Plugins.Where(x => !string.IsNullOrWhiteSpace(x.IconKey)).Select(x => x.IconKey));
                 var unused = IconPool.AllSelectable.Where(k => !used.Contains(k)).ToList();
-                return unused.Count == 0 ? "榔头图标-1784964910806" : unused[new Random().Next(unused.Count)];
+                return unused.Count == 0 ? IconPool.DefaultIconKey : unused[new Random().Next(unused.Count)];
             }
             catch
             {
-                return "榔头图标-1784964910806";
+                return IconPool.DefaultIconKey;
             }
         }
 

@@ -333,10 +333,10 @@ namespace MeldeRex
                 var used = new System.Collections.Generic.HashSet<string>(
                     config.Plugins.Where(x => !string.IsNullOrWhiteSpace(x.IconKey)).Select(x => x.IconKey));
                 var pool = IconPool.AllSelectable.Where(k => !used.Contains(k)).ToList();
-                if (pool.Count == 0) return "榔头图标-1784964910806"; // 池子用完时的兜底
+                if (pool.Count == 0) return IconPool.DefaultIconKey; // 池子用完时的兜底
                 return pool[new System.Random().Next(pool.Count)];
             }
-            catch { return "榔头图标-1784964910806"; } // 同上
+            catch { return IconPool.DefaultIconKey; } // 同上
         }
 
         /// <summary>静默安装：自动扫类名、归入 MeldeRex 页签、加入运行时清单。返回 null 成功。</summary>
