@@ -616,12 +616,12 @@ namespace MeldeRex
             if (ofd.ShowDialog() != true) return;
 
             // 候选 DLL 路径；两步流程：遍历枚举类名 → 无歧义则秒加，多个则弹窗选
-            var registered = new List<string>();
+            var noManifestNames = new List<string>();
             var errors = new List<string>();
 
             var expandedFiles = ExpandZipSelection(ofd.FileNames, errors);
 
-            var registeredTriples = new List<(string dll, string className)>();
+            var registeredPlugins = new List<(string dll, string className)>();
             var pickerQueue = new List<(string dll, List<string> classNames)>();
             var noCommandDlls = new List<string>();
             // Errors from the zip stage are copied in first, so one list reports both extraction
@@ -645,7 +645,7 @@ namespace MeldeRex
                     // class is added without asking, and none at all is treated as a dependency
                     // DLL.
                     if (commands.Count == 1)
-                        registeredTriples.Add((dll, commands[0]));
+                        registeredPlugins.Add((dll, commands[0]));
                     else if (commands.Count > 1)
                         pickerQueue.Add((dll, commands));
                     else
@@ -665,13 +665,13 @@ namespace MeldeRex
                 }
             }
 
-            foreach (var (dll, className) in registeredTriples)
+            foreach (var (dll, className) in registeredPlugins)
             {
                 // RegisterPlugin returns false when the DLL has no manifest. So this list collects
                 // plugins whose display name was derived from the class name, not ones that
                 // failed.
                 if (!RegisterPlugin(dll, className))
-                    registered.Add(className.Contains('.') ? className.Substring(className.LastIndexOf('.') + 1) : className);
+                    noManifestNames.Add(className.Contains('.') ? className.Substring(className.LastIndexOf('.') + 1) : className);
             }
 
             foreach (var (dll, classNames) in pickerQueue)
@@ -682,8 +682,8 @@ namespace MeldeRex
                 if (picker.SelectedClass != null)
                 {
                     if (!RegisterPlugin(dll, picker.SelectedClass))
-                        registered.Add(Path.GetFileNameWithoutExtension(dll));
-                    registeredTriples.Add((dll, picker.SelectedClass));
+                        noManifestNames.Add(Path.GetFileNameWithoutExtension(dll));
+                    registeredPlugins.Add((dll, picker.SelectedClass));
                 }
                 else
                     noCommandDlls.Add(Path.GetFileName(dll) + "（多类未选择）");
@@ -695,11 +695,11 @@ namespace MeldeRex
                 outMsgs.Add($"跳过 {noCommandDlls.Count} 个非插件依赖项");
             if (errorDlls.Count > 0)
                 outMsgs.Add($"失败 {errorDlls.Count} 个：\n" + string.Join("\n", errorDlls));
-            if (registered.Count > 0)
-                outMsgs.Add("以下插件未提供 manifest.json，显示名暂用类名推导，悬停无功能描述：\n" + string.Join("、", registered) +
+            if (noManifestNames.Count > 0)
+                outMsgs.Add("以下插件未提供 manifest.json，显示名暂用类名推导，悬停无功能描述：\n" + string.Join("、", noManifestNames) +
                     "\n（按《MeldeRex插件开发推荐标准》在 DLL 旁补一个 manifest.json 再重新导入，即可自动获得显示名和悬停描述）");
 
-            var finalMsg = $"成功导入 {registeredTriples.Count} 个插件。\n\n点击 Ribbon 上的「临时启用」按钮即可立即运行新添加的插件，无需重启 Revit！";
+            var finalMsg = $"成功导入 {registeredPlugins.Count} 个插件。\n\n点击 Ribbon 上的「临时启用」按钮即可立即运行新添加的插件，无需重启 Revit！";
             if (outMsgs.Count > 0) finalMsg += "\n\n" + string.Join("\n", outMsgs);
             MessageBox.Show(finalMsg, "导入完成", MessageBoxButton.OK, MessageBoxImage.Information);
             // Cleanup runs only after the summary message box has been closed.
