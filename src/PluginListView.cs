@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -203,7 +204,7 @@ namespace MeldeRex
         public const string Lock = "受限测试图标-1784735063211";
         public const string Temp = "警告图标-1784734807731";
         public const string DefaultIconKey = "榔头图标-1784964910806";
-        private static System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>? _groups;
+        private static Dictionary<string, List<string>>? _groups;
         /// <summary>
         /// Set only after a scan that finds at least one group. If the folder is missing or holds
         /// no images, Init scans again on every call.
@@ -213,19 +214,19 @@ namespace MeldeRex
         public static string IconDir =>
             System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "MeldeRex", "Icons");
 
-        public static System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>> Groups
+        public static Dictionary<string, List<string>> Groups
         {
             get { Init(); return _groups ?? new(); }
         }
 
-        public static System.Collections.Generic.List<string> AllSelectable
+        public static List<string> AllSelectable
         {
             get
             {
                 Init();
                 // Flattens the groups in dictionary order and drops the management keys. A name
                 // found in two folders appears twice.
-                return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.SelectMany(_groups!.Values, x => x), k => !MgmtKeys.Contains(k)));
+                return _groups!.Values.SelectMany(x => x).Where(k => !MgmtKeys.Contains(k)).ToList();
             }
         }
 
@@ -236,7 +237,7 @@ namespace MeldeRex
             if (!System.IO.Directory.Exists(IconDir))
                 return;
 
-            var result = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>();
+            var result = new Dictionary<string, List<string>>();
             foreach (var dir in System.IO.Directory.GetDirectories(IconDir))
             {
                 string group = System.IO.Path.GetFileName(dir);
@@ -246,14 +247,14 @@ namespace MeldeRex
                     continue;
                 // Only .png, .jpg and .jpeg files become keys, sorted with the default string
                 // comparer.
-                var keys = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(
-                    System.Linq.Enumerable.Select(
-                        System.Linq.Enumerable.Where(System.IO.Directory.GetFiles(dir), f =>
-                            f.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ||
-                            f.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) ||
-                            f.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase)),
-                        f => System.IO.Path.GetFileNameWithoutExtension(f)),
-                    k => k));
+                var keys = System.IO.Directory.GetFiles(dir)
+                    .Where(f =>
+                        f.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ||
+                        f.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) ||
+                        f.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase))
+                    .Select(f => System.IO.Path.GetFileNameWithoutExtension(f))
+                    .OrderBy(k => k)
+                    .ToList();
                 // A folder with no matching images gives no group.
                 if (keys.Count > 0)
                     result[group] = keys;
@@ -265,9 +266,9 @@ namespace MeldeRex
             _init = true;
         }
 
-        private static readonly System.Collections.Generic.Dictionary<string, System.Windows.Media.Imaging.BitmapSource> _cache = new();
+        private static readonly Dictionary<string, BitmapSource> _cache = new();
 
-        public static System.Windows.Media.Imaging.BitmapSource? Get(string? key)
+        public static BitmapSource? Get(string? key)
         {
             Init();
             if (string.IsNullOrWhiteSpace(key))
@@ -302,7 +303,7 @@ namespace MeldeRex
         /// Searches every group folder in turn and returns the first match. The empty extension
         /// comes first, so a name that already ends in an extension is found as is.
         /// </summary>
-        private static System.Windows.Media.Imaging.BitmapSource? LoadKey(string name)
+        private static BitmapSource? LoadKey(string name)
         {
             if (!System.IO.Directory.Exists(IconDir))
                 return null;
@@ -318,7 +319,7 @@ namespace MeldeRex
             return null;
         }
 
-        private static System.Windows.Media.Imaging.BitmapSource? LoadFile(string path)
+        private static BitmapSource? LoadFile(string path)
         {
             try
             {
@@ -340,7 +341,7 @@ namespace MeldeRex
             catch { return null; }
         }
 
-        private static System.Windows.Media.Imaging.BitmapSource ConvertToBitmapSource(System.Drawing.Bitmap bmp)
+        private static BitmapSource ConvertToBitmapSource(System.Drawing.Bitmap bmp)
         {
             // Format32bppArgb is stored in memory as B,G,R,A, which matches Bgra32. For 32x32 the
             // stride is 128 and the buffer is 128 * 32 = 4096 bytes.
@@ -349,9 +350,9 @@ namespace MeldeRex
                 System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             // This has to run before UnlockBits, because Scan0 is valid only while the bits are
             // locked.
-            var bs = System.Windows.Media.Imaging.BitmapSource.Create(
+            var bs = BitmapSource.Create(
                 bmp.Width, bmp.Height, 96d, 96d,
-                System.Windows.Media.PixelFormats.Bgra32,
+                PixelFormats.Bgra32,
                 null, bmpData.Scan0, bmpData.Stride * bmp.Height, bmpData.Stride);
             bmp.UnlockBits(bmpData);
             // Frozen so the bitmap can sit in the static cache and be used from other threads.
@@ -363,6 +364,6 @@ namespace MeldeRex
         /// These keys are shown in the picker but cannot be chosen, and AllSelectable leaves them
         /// out.
         /// </summary>
-        public static readonly System.Collections.Generic.HashSet<string> MgmtKeys = new(new[] { Gear, Wrench, Lock, Temp });
+        public static readonly HashSet<string> MgmtKeys = new(new[] { Gear, Wrench, Lock, Temp });
     }
 }
