@@ -14,7 +14,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using Autodesk.Revit.UI;
-using MeldeRex;
 using Microsoft.Win32;
 
 namespace MeldeRex

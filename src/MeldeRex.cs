@@ -173,8 +173,8 @@ namespace MeldeRex
                         };
                         if (td.Show() == Autodesk.Revit.UI.TaskDialogResult.Yes)
                         {
-                            string deskTop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-                            string localPath = System.IO.Path.Combine(deskTop, "MeldeRex插件管理器_v" + m.Version + ".exe");
+                            string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+                            string localPath = System.IO.Path.Combine(desktop, "MeldeRex插件管理器_v" + m.Version + ".exe");
                             string err;
                             if (DownloadFile(m.Url, localPath, out err))
                                 Autodesk.Revit.UI.TaskDialog.Show("下载完成",
@@ -184,7 +184,7 @@ namespace MeldeRex
                         }
                     }
                     catch { /* 提示异常不影响主流程 */ }
-                }), new object[0]);
+                }));
             }
             catch { /* 静默 */ }
         }
