@@ -724,7 +724,7 @@ namespace MeldeRex
                 string candidate = Path.Combine(Path.GetDirectoryName(dllPath) ?? "", manifest.TooltipImage.Trim());
                 if (File.Exists(candidate)) tooltipImage = candidate;
             }
-            // manifest 版本优先；null/缺失则回退 DLL 内嵌版本（AssemblyInformationalVersion）；
+            // manifest 版本优先；null/缺失则回退 DLL 内嵌的文件版本（FileVersion）；
             // manifest 的版本值 trim 后若为空同样回退 DLL 内嵌
             string version = string.IsNullOrWhiteSpace(manifest?.Version)
                 ? (ManifestReader.GetEmbeddedVersion(dllPath) ?? "")
