@@ -18,7 +18,7 @@ namespace MeldeRex.Tests
         public OnlineInstallerTests()
         {
             CatalogServer.Set("/plugins/Sample.dll", File.ReadAllBytes(TestFiles.SamplePlugin));
-            _plugin = new PluginInfo { Name = "Sample", Alias = "样例", ClassName = "Old.Cmd", Version = "2.4.0", IconKey = "榔头图标-1784964910806" };
+            _plugin = new PluginInfo { Name = "Sample", Alias = "样例", ClassName = "Old.Cmd", Version = "2.4.0", IconKey = IconPool.DefaultIconKey };
             _config.Plugins.Add(_plugin);
             _config.Tabs.Add(new TabConfig { Name = "MeldeRex" });
         }
@@ -56,7 +56,7 @@ namespace MeldeRex.Tests
 
             // A batch (UpdateWindow.OnApply) updates the next plugin with the same config: both old folders stay queued.
             var oldDir2 = Path.Combine(PluginConfig.PluginsDir, "old2");
-            var second = new PluginInfo { Name = "Second", IconKey = "榔头图标-1784964910806", DllPath = Path.Combine(oldDir2, "Second.dll") };
+            var second = new PluginInfo { Name = "Second", IconKey = IconPool.DefaultIconKey, DllPath = Path.Combine(oldDir2, "Second.dll") };
             Directory.CreateDirectory(oldDir2);
             File.WriteAllText(second.DllPath, "旧版本");
             _config.Plugins.Add(second);
